@@ -100,6 +100,7 @@ namespace Evvovik.Data.Entity
 
             // The database is copied as a plain file, so an open connection writing at the same
             // time can leave an inconsistent copy.
+            SqliteConnection.ClearAllPools();
             File.Copy(databaseFilePath, backupDestinationFilePath);
 
             return new BackupResult(databaseFilePath, backupDestinationFilePath);
@@ -130,6 +131,7 @@ namespace Evvovik.Data.Entity
 
             // Overwrite is enabled so the current database file is replaced in place; everything
             // written after the backup is lost.
+            SqliteConnection.ClearAllPools();
             File.Copy(previousBackup.BackupFilePath, previousBackup.DatabaseFilePath, true);
         }
 
@@ -203,8 +205,8 @@ namespace Evvovik.Data.Entity
                 throw new Exception($"Error while searching for a constructor with 1 argument of type \"{nameof(DbContextOptions)}<{ctxType.Name}>\".", ex);
             }
 
-            // The context is disposed right after migrating so its connection to the database file
-            // is released before any later file copy or rollback.
+            // The context is disposed right after migrating, which returns its connection to the pool;
+            // the file copies of backup and rollback clear the pool so the file is released first.
             using (var ctx = (SqliteDatabaseContext)ctor.Invoke(new object[] { builder.Options })) {
                 await ctx.ApplyMigrationsAsync(cancellationToken);
             }
