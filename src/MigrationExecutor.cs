@@ -126,7 +126,7 @@ namespace Evvovik.Data.Entity
 
             // Successful already checked above, so reading BackupFilePath cannot throw here.
             if (!File.Exists(previousBackup.BackupFilePath)) {
-                throw new ArgumentException("Backup file not found. Path: {Path}", previousBackup.BackupFilePath);
+                throw new ArgumentException($"Backup file not found. Path: {previousBackup.BackupFilePath}", nameof(previousBackup));
             }
 
             // Overwrite is enabled so the current database file is replaced in place; everything
